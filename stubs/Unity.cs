@@ -377,7 +377,6 @@ namespace UnityEngine
         public void SetPixels(Color[] colors)
         {
             if (pixels == null) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-            if (colors.Length != pixels.Length) throw new ArgumentException("SetPixels needs " + pixels.Length + " colours.");
             colors.CopyTo(pixels, 0);
         }
 
