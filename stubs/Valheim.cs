@@ -129,7 +129,10 @@ public static class VanillaPrefabs
         var assets = new GameObject("VanillaPrefabs");
         assets.SetActive(false);
         foreach (string item in new[] { "Wood", "Coal", "RoundLog", "Stone", "Copper", "SurtlingCore" })
-            Prefab(assets, item).AddComponent<ItemDrop>().m_itemData.m_dropPrefab = PrefabManager.Instance.GetPrefab(item);
+        {
+            GameObject prefab = Prefab(assets, item);
+            prefab.AddComponent<ItemDrop>().m_itemData.m_dropPrefab = prefab;
+        }
         var pieceShader = new Shader("Custom/Piece", "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_Metallic", "_BumpScale",
             "_ValueNoise", "_ValueNoiseVertex", "_AddSnow", "_AddRain", "_TriplanarMap", "_MoveableObject", "_EmissionColor");
 
