@@ -139,7 +139,7 @@ namespace Welvorio.AutoKiln
                 // background and open and close effects.
                 Container rack = prefab.AddComponent<Container>();
                 rack.m_name = "$welvorio_autokiln_rack";
-                rack.m_width = 6;
+                rack.m_width = StorageSlots;
                 rack.m_height = 1;
                 rack.m_privacy = Container.PrivacySetting.Public;
                 rack.m_checkGuardStone = true;
