@@ -57,7 +57,7 @@ namespace Welvorio.AutoKiln
                 SurtlingCoreCost.SettingChanged += RecipeChanged;
                 RegisterTranslations();
                 PrefabManager.OnVanillaPrefabsAvailable += RegisterPiece;
-                Logger.LogInfo("Auto Kiln 0.3.1 loaded: tall rear gravity rack, six Wood slots, vanilla front Coal output.");
+                Logger.LogInfo("Auto Kiln " + Version + " loaded: tall rear gravity rack, six Wood slots, vanilla front Coal output.");
             }
             catch (Exception e) { Logger.LogError("Auto Kiln initialization failed: " + e); }
         }
