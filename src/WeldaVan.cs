@@ -260,10 +260,10 @@ namespace Welvorio.AutoKiln
                         // client changes the inventory and queue.
                         if (!faulted && view.IsOwner() && !rack.IsInUse())
                         {
-                            int hop = Feed(inv);
+                            int moved = Feed(inv);
                             // Only the owner writes the serial, adding the number of Wood moved,
                             // so every client can play one slide per Wood.
-                            if (hop > 0) view.GetZDO().Set(FeedSerialKey, serial + hop);
+                            if (moved > 0) view.GetZDO().Set(FeedSerialKey, serial + moved);
                         }
                         UpdateLogs(RackApi.CountWood(inv));
                     }
