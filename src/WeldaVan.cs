@@ -291,12 +291,12 @@ namespace Welvorio.AutoKiln
                 int before = RackApi.QueueSize(kiln), beforeWood = RackApi.CountWood(inventory);
                 // A one-item copy is taken before removal so the same Wood can be put back if
                 // queueing fails.
-                ItemData atomic = source.Clone();
-                atomic.m_stack = 1;
+                ItemData oneWood = source.Clone();
+                oneWood.m_stack = 1;
                 try
                 {
                     if (!inventory.RemoveItem(source, 1)) break;
-                    RackApi.Queue.Invoke(kiln, new object[] { "Wood", atomic.m_cheated });
+                    RackApi.Queue.Invoke(kiln, new object[] { "Wood", oneWood.m_cheated });
                     moved++;
                 }
                 catch
@@ -304,7 +304,7 @@ namespace Welvorio.AutoKiln
                     // Wood is restored only when the kiln queue did not grow and exactly one Wood
                     // left the rack, so a failure after the kiln accepted it does not create a
                     // duplicate.
-                    if (RackApi.QueueSize(kiln) == before && RackApi.CountWood(inventory) == beforeWood - 1) inventory.AddItem(atomic);
+                    if (RackApi.QueueSize(kiln) == before && RackApi.CountWood(inventory) == beforeWood - 1) inventory.AddItem(oneWood);
                     // Rethrown so Update marks this kiln faulted and stops feeding it.
                     throw;
                 }
