@@ -33,10 +33,10 @@ namespace Welvorio.AutoKiln
             root.transform.SetParent(kiln.transform, false);
 
             // Sit behind the output point.
-            Vector3 loadDirection = kiln.transform.InverseTransformPoint(smelter.m_outputPoint.position);
-            loadDirection.y = 0f;
-            if (loadDirection.sqrMagnitude < 0.01f) loadDirection = Vector3.forward;
-            Vector3 rearDirection = -loadDirection.normalized;
+            Vector3 outputDirection = kiln.transform.InverseTransformPoint(smelter.m_outputPoint.position);
+            outputDirection.y = 0f;
+            if (outputDirection.sqrMagnitude < 0.01f) outputDirection = Vector3.forward;
+            Vector3 rearDirection = -outputDirection.normalized;
             // The output point's offset is flattened to the horizontal plane. If the output sits
             // almost straight above the pivot, that offset has a squared length under 0.01 (about
             // 0.1 units). Normalizing it would then give a zero or unstable vector, and
