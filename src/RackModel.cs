@@ -89,8 +89,8 @@ namespace Welvorio.AutoKiln
             for (int index = 0; index < 6; index++)
                 Beam(root.transform, "BackBoard", new Vector3(-0.84f + index * 0.336f, 1.86f, 1.42f),
                     new Vector3(0.305f, 3.12f, 0.13f), wood);
-            foreach (float lashingHeight in new[] { 0.42f, 1.91f, 3.43f })
-                Beam(root.transform, "BackCrossBeam", new Vector3(0f, lashingHeight, 1.51f),
+            foreach (float beamHeight in new[] { 0.42f, 1.91f, 3.43f })
+                Beam(root.transform, "BackCrossBeam", new Vector3(0f, beamHeight, 1.51f),
                     new Vector3(2.30f, 0.19f, 0.20f), wood);
             Beam(root.transform, "FrontCrossBeam", new Vector3(0f, 0.69f, -0.40f), new Vector3(2.30f, 0.20f, 0.22f), wood);
             for (int shelf = 0; shelf < 6; shelf++) Beam(root.transform, "RackFloor",
